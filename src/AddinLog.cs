@@ -20,4 +20,20 @@ public static class AddinLog
     /// Static, so every caller in the process shares this one lock object.
     /// </summary>
     static readonly object Gate = new();
+
+    /// <summary>
+    /// One time-stamped line. A log that cannot be written is not worth failing the caller for.
+    /// </summary>
+    public static void Write(string message)
+    {
+        try
+        {
+            lock (Gate)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(File)!);
+                System.IO.File.AppendAllText(File, $"{System.DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}{System.Environment.NewLine}");
+            }
+        }
+        catch (System.Exception e) when (e is IOException or System.UnauthorizedAccessException) { }
+    }
 }

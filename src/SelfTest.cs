@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.Text.Json;
 using Autodesk.Revit.DB;
@@ -278,7 +279,7 @@ public static class SelfTest
     /// The default project template if it exists, otherwise the first one
     /// found under the installed templates, metric ones first.
     /// </summary>
-    private static string FindTemplate(Autodesk.Revit.ApplicationServices.Application app)
+    internal static string FindTemplate(Autodesk.Revit.ApplicationServices.Application app)
     {
         if (File.Exists(app.DefaultProjectTemplate))
         {
