@@ -1,0 +1,81 @@
+using System.Text.Json;
+using System.Xml.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.UI;
+using Xunit;
+using static JALLAVAN.Revit.Tests.Support;
+
+namespace JALLAVAN.Revit.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public void The_manifest_start_makes_the_tab_with_its_commands_and_registers_the_pane()
+    {
+        var addIn = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "JALLAVAN.addin")).Root!.Element("AddIn")!;
+        Assert.Equal("MTHS", (string?)addIn.Element("VendorId"));
+        var start = (IExternalApplication)typeof(AddinApplication).Assembly.CreateInstance((string)addIn.Element("FullClassName")!)!;
+        var ui = new UIControlledApplication(new UIApplication(new Application()));
+
+        Assert.Equal(Result.Succeeded, start.OnStartup(ui));
+
+        var buttons = ui.Tabs["JALLAVAN"].SelectMany(p => p.GetItems().Select(b => (Panel: p.Name, Button: (PushButton)b)))
+            .ToDictionary(b => b.Button.ItemText);
+        Assert.Equal(typeof(OpenJallavanCommand).FullName, buttons["Open JALLAVAN"].Button.ClassName);
+        Assert.Equal(typeof(ImportMaterialCommand).FullName, buttons["Import material"].Button.ClassName);
+        Assert.Equal(("Help", typeof(HelpCommand).FullName), (buttons["Help"].Panel, buttons["Help"].Button.ClassName));
+        Assert.IsType<LibraryPaneProvider>(ui.RegisteredPanes[LibraryPaneProvider.Id]);
+        Assert.Equal(Result.Succeeded, start.OnShutdown(ui));
+    }
+
+    [Fact]
+    public void Open_JALLAVAN_opens_its_address_and_Help_the_page_beside_the_dll()
+    {
+        var open = Host("Open JALLAVAN", ("JALLAVAN_URL", Library.Address + "/about"));
+        Assert.Contains($"xdg-open: opened {Library.Address}/about", open);
+        Assert.Contains("\"Open JALLAVAN\": Succeeded", open);
+
+        var help = Host("Help");
+        Assert.Matches(@"xdg-open: opened /\S+/RevitHost/\S+/help\.html", help);
+        Assert.Contains("<title>JALLAVAN for Revit</title>", help);
+        Assert.Contains("\"Help\": Succeeded", help);
+    }
+
+    [Fact]
+    public void The_self_test_reports_the_real_import_tagging_and_painting()
+    {
+        var report = Path.Combine(Home, "data", "JALLAVAN", "mh-revit-selftest.json");
+        File.Delete(report);
+
+        Host(null, ("JALLAVAN_SELFTEST", "1"), ("JALLAVAN_SERVER", Library.Address), ("JALLAVAN_SESSION", SignIn()));
+
+        using var json = JsonDocument.Parse(File.ReadAllText(report));
+        var checks = json.RootElement.GetProperty("checks").EnumerateArray()
+            .ToDictionary(c => c.GetProperty("name").GetString()!, c => c.GetProperty("ok").GetBoolean());
+        Assert.Equal(JsonValueKind.Null, json.RootElement.GetProperty("fatal").ValueKind);
+        foreach (var check in new[]
+        {
+            "the library answers with contract version 1", "the package downloads into a folder the importer can read",
+            "import, tag and paint run in one transaction", "the wall's faces are painted with it",
+            "the material carries a surface fill pattern", "the texture's real-world scale in Revit is the size it covers",
+            "applying the same entry again reuses the material", "the project saves with the material in it",
+        })
+            Assert.True(checks[check], check);
+    }
+
+    [Fact]
+    public async Task The_showcase_saves_its_model_and_gets_ready_when_Revit_is_idle()
+    {
+        var settings = AddinSettings.Load();
+        using var client = new LibraryClient(Library.Address, settings.Session = SignIn());
+        settings.Save();
+        var folder = Path.Combine(Home, "data", "JALLAVAN");
+
+        Host(null, ("JALLAVAN_SHOWCASE", "1"), ("JALLAVAN_SERVER", Library.Address));
+
+        Assert.Equal("ready", File.ReadAllText(Path.Combine(folder, "mh-revit-showcase.txt")));
+        var saved = File.ReadAllText(Path.Combine(folder, "mh-revit-showcase.rvt"));
+        foreach (var id in new[] { "brick", "oak", "terrazzo", "travertine" })
+            Assert.Contains((await client.MaterialAsync(id)).Name, saved);
+    }
+}
