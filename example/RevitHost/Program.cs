@@ -61,7 +61,10 @@ if (args.Length > 0)
     }
     var command = (IExternalCommand)Assembly.LoadFrom(button.AssemblyName).CreateInstance(button.ClassName)!;
     var message = "";
-    var result = command.Execute(new ExternalCommandData(ui), ref message, new ElementSet());
+    Result result;
+    // As Revit does, a command that throws has failed, and what it threw is the message.
+    try { result = command.Execute(new ExternalCommandData(ui), ref message, new ElementSet()); }
+    catch (Exception e) { (result, message) = (Result.Failed, $"{e.GetType().Name}: {e.Message}"); }
     ui.RunPendingExternalEvents();
     Console.WriteLine($"\"{button.ItemText}\": {result}" + (message.Length > 0 ? $" ({message})" : ""));
 }

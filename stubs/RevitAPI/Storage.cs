@@ -9,24 +9,15 @@ public class Schema
 {
     static readonly Dictionary<Guid, Schema> Registry = new();
 
-    internal Schema(Guid guid, string name, string documentation, AccessLevel read, AccessLevel write,
-        string vendorId, IReadOnlyDictionary<string, FieldBuilder> fields)
+    internal Schema(Guid guid, string name, IReadOnlyDictionary<string, FieldBuilder> fields)
     {
         GUID = guid;
         SchemaName = name;
-        Documentation = documentation;
-        ReadAccessLevel = read;
-        WriteAccessLevel = write;
-        VendorId = vendorId;
         Fields = fields;
     }
 
     public Guid GUID { get; }
     public string SchemaName { get; }
-    public string Documentation { get; }
-    public AccessLevel ReadAccessLevel { get; }
-    public AccessLevel WriteAccessLevel { get; }
-    public string VendorId { get; }
 
     internal IReadOnlyDictionary<string, FieldBuilder> Fields { get; }
 
@@ -54,13 +45,14 @@ public class SchemaBuilder
 
     readonly Guid _guid;
     readonly Dictionary<string, FieldBuilder> _fields = new();
-    string _name = "", _documentation = "", _vendorId = "";
+    string _name = "", _vendorId = "";
     AccessLevel _read = AccessLevel.Public, _write = AccessLevel.Public;
 
     public SchemaBuilder(Guid guid) => _guid = guid;
 
     public SchemaBuilder SetSchemaName(string schemaName) { _name = schemaName; return this; }
-    public SchemaBuilder SetDocumentation(string documentation) { _documentation = documentation; return this; }
+    /// <summary>Documentation is for people reading the schema in Revit; the stand-in keeps none.</summary>
+    public SchemaBuilder SetDocumentation(string documentation) => this;
     public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) { _read = readAccessLevel; return this; }
     public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) { _write = writeAccessLevel; return this; }
     public SchemaBuilder SetVendorId(string vendorId) { _vendorId = vendorId; return this; }
@@ -81,7 +73,7 @@ public class SchemaBuilder
             throw new Exceptions.InvalidOperationException("A schema needs a name.");
         if ((_read != AccessLevel.Public || _write != AccessLevel.Public) && string.IsNullOrWhiteSpace(_vendorId))
             throw new Exceptions.InvalidOperationException("A schema that is not public needs a vendor id.");
-        var schema = new Schema(_guid, _name, _documentation, _read, _write, _vendorId, new Dictionary<string, FieldBuilder>(_fields));
+        var schema = new Schema(_guid, _name, new Dictionary<string, FieldBuilder>(_fields));
         Schema.Register(schema);
         return schema;
     }

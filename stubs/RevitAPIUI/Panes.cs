@@ -1,5 +1,5 @@
 // Stand-in for Revit's UI API (RevitAPIUI.dll: dockable panes), written for running the add-in
-// on this machine, where Revit cannot be had. Panes are shown or hidden as state only.
+// on this machine, where Revit cannot be had.
 namespace Autodesk.Revit.UI;
 
 public class DockablePaneId : IEquatable<DockablePaneId>
@@ -22,18 +22,11 @@ public static class DockablePanes
     }
 }
 
-/// <summary>A pane starts shown.</summary>
+/// <summary>The stand-in has no docking UI, so showing or hiding a pane changes nothing on screen.</summary>
 public class DockablePane
 {
-    readonly string _title;
-    bool _shown = true;
-
-    internal DockablePane(string title) => _title = title;
-
-    public string GetTitle() => _title;
-    public void Show() => _shown = true;
-    public void Hide() => _shown = false;
-    public bool IsShown() => _shown;
+    public void Show() { }
+    public void Hide() { }
 }
 
 public interface IDockablePaneProvider
@@ -52,7 +45,4 @@ public enum DockPosition { Top, Bottom, Left, Right, Floating, Tabbed }
 public class DockablePaneState
 {
     public DockPosition DockPosition { get; set; }
-
-    /// <summary>The pane this one is tabbed behind, when DockPosition is Tabbed.</summary>
-    public DockablePaneId? TabBehind { get; set; }
 }

@@ -78,8 +78,8 @@ public class UIApplication
 {
     readonly Dictionary<DockablePaneId, DockablePane> _panes = new()
     {
-        [DockablePanes.BuiltInDockablePanes.ProjectBrowser] = new("Project Browser"),
-        [DockablePanes.BuiltInDockablePanes.PropertiesPalette] = new("Properties"),
+        [DockablePanes.BuiltInDockablePanes.ProjectBrowser] = new(),
+        [DockablePanes.BuiltInDockablePanes.PropertiesPalette] = new(),
     };
 
     public UIApplication(Application application)
@@ -121,10 +121,10 @@ public class UIApplication
     /// <summary>Stand-in only: tells the subscribers Revit is idle. The sender is this UIApplication.</summary>
     public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
 
-    internal void Register(DockablePaneId id, string title)
+    internal void Register(DockablePaneId id)
     {
         if (_panes.ContainsKey(id)) throw new Exceptions.ArgumentException($"The dockable pane {id.Guid} is already registered.");
-        _panes[id] = new DockablePane(title);
+        _panes[id] = new DockablePane();
     }
 
     internal void OnSelectionChanged(Document document, ICollection<ElementId> selected) =>
@@ -186,7 +186,7 @@ public class UIControlledApplication
     public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
     {
         ArgumentNullException.ThrowIfNull(provider);
-        _application.Register(id, title);
+        _application.Register(id);
         _panes[id] = provider;
     }
 }
@@ -317,7 +317,6 @@ public class UIDocument
 public class UIView
 {
     readonly UIDocument _document;
-    XYZ[] _corners = Array.Empty<XYZ>();
 
     internal UIView(UIDocument document, ElementId viewId)
     {
@@ -329,10 +328,8 @@ public class UIView
 
     public bool Close() => _document.Close(this);
 
-    public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) => _corners = new[] { viewCorner1, viewCorner2 };
-
-    /// <summary>The two corners last zoomed to; none before the first zoom.</summary>
-    public IList<XYZ> GetZoomCorners() => _corners.ToList();
+    /// <summary>The stand-in draws no view, so there is nothing to zoom.</summary>
+    public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { }
 }
 
 public enum TaskDialogResult { Close }

@@ -57,8 +57,8 @@ public class LibraryTests
         using var anonymous = new LibraryClient(Library.Address, null);
         var refused = await Assert.ThrowsAsync<LibraryException>(() =>
             anonymous.SignInAsync(LibraryServer.DemoEmail, "wrong", default));
-        Assert.DoesNotContain("answered", refused.Message);
-        Assert.NotEqual(refused.Message, (await Assert.ThrowsAsync<LibraryException>(() => anonymous.MaterialsAsync())).Message);
+        Assert.Equal("The email or password is not right.", refused.Message);
+        Assert.Equal("Sign in to JALLAVAN first.", (await Assert.ThrowsAsync<LibraryException>(() => anonymous.MaterialsAsync())).Message);
 
         var port = FreePort();
         using var unreachable = new LibraryClient($"http://127.0.0.1:{port}", null);
@@ -114,8 +114,7 @@ public class LibraryTests
         Assert.Equal("The sign-in could not be verified. Start again.", forged.Error);
 
         var refused = await BrowserSignIn.RunAsync(Library.Address, default, Returns(browser, state => $"state={state}&code=bogus"));
-        Assert.Null(refused.Token);
-        Assert.False(string.IsNullOrEmpty(refused.Error));
+        Assert.Equal((null, "That sign-in code is unknown, expired or already used. Start again."), (refused.Token, refused.Error));
 
         using var cancel = new CancellationTokenSource();
         var cancelled = await BrowserSignIn.RunAsync(Library.Address, cancel.Token, _ => cancel.CancelAfter(100));
