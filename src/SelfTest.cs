@@ -150,13 +150,13 @@ public static class SelfTest
                     {
                         // material is null here if the import check threw. The resulting exception
                         // is caught by Check and recorded as a failure.
-                        var number = material!.get_Parameter(BuiltInParameter.ALL_MODEL_MODEL)
+                        var number = material!.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)
                             ?.AsString();
                         if (number != full.Identity!.ProductCode)
                         {
                             return false;
                         }
-                        var code = material.get_Parameter(BuiltInParameter.UNIFORMAT_CODE)
+                        var code = material.get_Parameter(BuiltInParameter.KEYNOTE_PARAM)
                             ?.AsString();
                         return !string.IsNullOrEmpty(code);
                     });

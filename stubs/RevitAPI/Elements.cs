@@ -38,7 +38,6 @@ public enum BuiltInParameter
     ALL_MODEL_INSTANCE_COMMENTS,
     ALL_MODEL_URL,
     ALL_MODEL_COST,
-    UNIFORMAT_CODE,
 }
 
 public class Definition

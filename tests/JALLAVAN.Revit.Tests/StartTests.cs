@@ -53,14 +53,8 @@ public class StartTests
         var checks = json.RootElement.GetProperty("checks").EnumerateArray()
             .ToDictionary(c => c.GetProperty("name").GetString()!, c => c.GetProperty("ok").GetBoolean());
         Assert.Equal(JsonValueKind.Null, json.RootElement.GetProperty("fatal").ValueKind);
-        foreach (var check in new[]
-        {
-            "the library answers with contract version 1", "the package downloads into a folder the importer can read",
-            "import, tag and paint run in one transaction", "the wall's faces are painted with it",
-            "the material carries a surface fill pattern", "the texture's real-world scale in Revit is the size it covers",
-            "applying the same entry again reuses the material", "the project saves with the material in it",
-        })
-            Assert.True(checks[check], check);
+        Assert.Equal(11, checks.Count);
+        Assert.All(checks, check => Assert.True(check.Value, check.Key));
     }
 
     [Fact]
