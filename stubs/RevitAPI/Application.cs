@@ -35,7 +35,7 @@ namespace Autodesk.Revit.ApplicationServices
             new CeilingType(document, "Generic", "Compound Ceiling",
                 Layer(25, MaterialFunctionAssignment.Finish1, ElementId.InvalidElementId));
             new AppearanceAssetElement(document, "Generic", Generic.Create());
-            var view = new ViewFamilyType(document, "3D View", ViewFamily.ThreeDimensional);
+            var view = new ViewFamilyType(document, "3D View");
             new View3D(document, "{3D}", view.Id);
             FillPatternElement.Create(document,
                 new FillPattern("<Solid fill>", FillPatternTarget.Drafting, FillPatternHostOrientation.ToView));

@@ -210,8 +210,6 @@ public class Transaction : IDisposable
 
     public bool HasStarted() => _status != TransactionStatus.Uninitialized;
     public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-    public TransactionStatus GetStatus() => _status;
-
     /// <summary>A transaction left open is rolled back.</summary>
     public void Dispose()
     {
@@ -241,8 +239,6 @@ public class FilteredElementCollector : IEnumerable<Element>
     }
 
     public int GetElementCount() => this.Count();
-    public IList<Element> ToElements() => this.ToList();
-
     public IEnumerator<Element> GetEnumerator() =>
         _document.Elements.Where(e => _classes.All(c => e.GetType() == c)).GetEnumerator();
 

@@ -90,7 +90,6 @@ public class Parameter
     }
 
     public string? AsString() => _value as string;
-    public double AsDouble() => _value is double d ? d : 0;
     public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
 
     bool Store(StorageType kind, object? value)
@@ -260,14 +259,9 @@ public class Level : Element
     public double Elevation { get; }
 }
 
-public enum ViewFamily { ThreeDimensional }
-
 public class ViewFamilyType : ElementType
 {
-    internal ViewFamilyType(Document document, string name, ViewFamily viewFamily)
-        : base(document, name, name, null) => ViewFamily = viewFamily;
-
-    public ViewFamily ViewFamily { get; }
+    internal ViewFamilyType(Document document, string name) : base(document, name, name, null) { }
 }
 
 public class View : Element
@@ -282,14 +276,4 @@ public class View3D : View
 
     /// <summary>No view templates are made here, so every view is a plain one.</summary>
     public bool IsTemplate => false;
-
-    public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
-    {
-        if (document.GetElement(viewFamilyTypeId) is not ViewFamilyType { ViewFamily: ViewFamily.ThreeDimensional })
-            throw new Exceptions.ArgumentException($"Element {viewFamilyTypeId} is not a 3D view family type.");
-        var taken = document.Elements.OfType<View>().Select(v => v.Name).ToHashSet();
-        var n = 1;
-        while (taken.Contains($"3D View {n}")) n++;
-        return new View3D(document, $"3D View {n}", viewFamilyTypeId);
-    }
 }

@@ -22,7 +22,6 @@ public static class UnitTypeId
     public static ForgeTypeId Millimeters { get; } = new("stand-in.unit:millimeters");
     public static ForgeTypeId Feet { get; } = new("stand-in.unit:feet");
     public static ForgeTypeId Inches { get; } = new("stand-in.unit:inches");
-    public static ForgeTypeId Meters { get; } = new("stand-in.unit:meters");
     public static ForgeTypeId General { get; } = new("stand-in.unit:general");
 }
 
@@ -51,12 +50,11 @@ public static class UnitUtils
             : value * FeetPer(currentUnitTypeId) / FeetPer(desiredUnitTypeId);
 
     internal static bool IsLength(ForgeTypeId unit) =>
-        unit == UnitTypeId.Millimeters || unit == UnitTypeId.Feet || unit == UnitTypeId.Inches || unit == UnitTypeId.Meters;
+        unit == UnitTypeId.Millimeters || unit == UnitTypeId.Feet || unit == UnitTypeId.Inches;
 
     static double FeetPer(ForgeTypeId unit) =>
         unit == UnitTypeId.Millimeters ? 1 / 304.8
         : unit == UnitTypeId.Feet ? 1
         : unit == UnitTypeId.Inches ? 1 / 12.0
-        : unit == UnitTypeId.Meters ? 1 / 0.3048
         : throw new Exceptions.ArgumentException($"{unit?.TypeId} is not a length unit, so it cannot be converted to or from one.");
 }

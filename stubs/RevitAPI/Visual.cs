@@ -166,12 +166,6 @@ public class AssetPropertyDoubleArray4d : AssetProperty
 
     public Color GetValueAsColor() => new(Byte(_value.Red), Byte(_value.Green), Byte(_value.Blue));
 
-    public void SetValueAsColor(Color color)
-    {
-        Editing();
-        _value = (color.Red / 255.0, color.Green / 255.0, color.Blue / 255.0, _value.Alpha);
-    }
-
     static byte Byte(double value) => (byte)Math.Round(Math.Clamp(value, 0, 1) * 255);
 }
 

@@ -59,16 +59,10 @@ namespace Autodesk.Revit.UI.Events
 
     public class SelectionChangedEventArgs : EventArgs
     {
-        readonly Document _document;
         readonly HashSet<ElementId> _selected;
 
-        internal SelectionChangedEventArgs(Document document, IEnumerable<ElementId> selected)
-        {
-            _document = document;
-            _selected = selected.ToHashSet();
-        }
+        internal SelectionChangedEventArgs(IEnumerable<ElementId> selected) => _selected = selected.ToHashSet();
 
         public ISet<ElementId> GetSelectedElements() => new HashSet<ElementId>(_selected);
-        public Document GetDocument() => _document;
     }
 }

@@ -127,8 +127,8 @@ public class UIApplication
         _panes[id] = new DockablePane();
     }
 
-    internal void OnSelectionChanged(Document document, ICollection<ElementId> selected) =>
-        SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(document, selected));
+    internal void OnSelectionChanged(ICollection<ElementId> selected) =>
+        SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(selected));
 }
 
 /// <summary>What an add-in sees at start-up. The ribbon it builds is kept as data in Tabs.</summary>
@@ -197,7 +197,6 @@ public abstract class RibbonItemData
 
     public string Name { get; }
     public string? ToolTip { get; set; }
-    public string? LongDescription { get; set; }
 }
 
 public class PushButtonData : RibbonItemData
@@ -221,13 +220,11 @@ public class RibbonItem
         Name = data.Name;
         ItemText = text;
         ToolTip = data.ToolTip;
-        LongDescription = data.LongDescription;
     }
 
     public string Name { get; }
     public string ItemText { get; }
     public string? ToolTip { get; }
-    public string? LongDescription { get; }
 }
 
 public class PushButton : RibbonItem
@@ -311,7 +308,7 @@ public class UIDocument
         return true;
     }
 
-    internal void Notify(ICollection<ElementId> selected) => _application.OnSelectionChanged(Document, selected);
+    internal void Notify(ICollection<ElementId> selected) => _application.OnSelectionChanged(selected);
 }
 
 public class UIView
