@@ -1,6 +1,7 @@
-// Does Revit's part, and no more, on the Revit stand-in in stubs/: loads the add-in its manifest
-// names, opens a small project, raises Revit's start-up and idle events, runs the external events
-// the add-in raised, and presses the ribbon button named on the command line.
+// A stand-in for Revit the host program. Does Revit's part, and no more, on the Revit stand-in in
+// stubs/: loads the add-in its manifest names, opens a small project, raises Revit's start-up and
+// idle events, runs the external events the add-in raised, and presses the ribbon button named on
+// the command line.
 //   dotnet run --project example/RevitHost -- "Open JALLAVAN"
 using System.Reflection;
 using System.Xml.Linq;

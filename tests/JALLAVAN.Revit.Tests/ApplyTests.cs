@@ -57,7 +57,7 @@ public class ApplyTests
         selection.QueuePick([top]);
         var picked = Apply(ui, Request(paint: true));
         Assert.Equal((true, 1), (picked.Picked, picked.Outcome.FacesPainted));
-        Assert.True(doc.IsPainted(floor.Id, (Face)floor.GetGeometryObjectFromReference(top)));
+        Assert.True(doc.IsPainted(floor.Id, (Face)floor.GetGeometryObjectFromReference(top)!));
 
         Assert.True(Apply(ui, Request(paint: true)).Cancelled);
     }
@@ -147,7 +147,7 @@ public class ApplyTests
         var wall = Wall(doc, Layered<WallType>(doc, "Layered", ThreeLayers));
         var old = NewMaterial(doc, "Old");
         Change(doc, () => Painter.PaintElements(doc, [wall.Id], old.Id));
-        Face Side(ShellLayerType side) => (Face)wall.GetGeometryObjectFromReference(HostObjectUtils.GetSideFaces(wall, side)[0]);
+        Face Side(ShellLayerType side) => (Face)wall.GetGeometryObjectFromReference(HostObjectUtils.GetSideFaces(wall, side)[0])!;
 
         var oak = NewMaterial(doc, "Oak");
         Change(doc, () => HostMaterial.AssignElements(doc, [wall.Id], oak));
