@@ -259,8 +259,10 @@ public sealed class LibraryClient : IDisposable
     }
 
     /// <summary>
-    /// Sends, and turns every way of failing into a LibraryException: an unreachable server, a
-    /// contract other than this add-in's, or a refusal with the server's "detail".
+    /// Sends, and turns every way of failing into a LibraryException: an unreachable server, one
+    /// that does not answer in time (or a client disposed mid-request), a contract other than
+    /// this add-in's, or a refusal with the server's "detail". Only a cancel the caller asked for
+    /// ends as OperationCanceledException.
     /// </summary>
     async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel, bool contract = true)
     {
@@ -269,6 +271,8 @@ public sealed class LibraryClient : IDisposable
         {
             try { response = await _http.SendAsync(request, cancel).ConfigureAwait(false); }
             catch (HttpRequestException e) { throw new LibraryException($"Cannot reach {_server}. {e.Message}"); }
+            catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException && !cancel.IsCancellationRequested)
+            { throw new LibraryException($"{_server} did not answer in time."); }
         }
         var stated = response.Headers.TryGetValues(ContractHeader, out var values) ? values.FirstOrDefault() : null;
         if (contract && stated != Contract)

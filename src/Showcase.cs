@@ -40,6 +40,7 @@ public static partial class Showcase
             return;
 
         _ui = application;
+        _open = ExternalEvent.Create(new Opener());
         application.ControlledApplication.ApplicationInitialized += (sender, _) =>
             Build((Application)sender!);
     }

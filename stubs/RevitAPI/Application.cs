@@ -9,7 +9,10 @@ namespace Autodesk.Revit.ApplicationServices
     public class Application
     {
         const double MillimetresPerFoot = 304.8;
-        int _projects;
+        int _projects, _handling;
+
+        /// <summary>Whether an event handler is running: Revit refuses some calls then.</summary>
+        internal bool Handling => _handling > 0;
 
         public string VersionNumber => "2026";
 
@@ -26,6 +29,9 @@ namespace Autodesk.Revit.ApplicationServices
             if (!File.Exists(templateFileName))
                 throw new FileNotFoundException("The project template does not exist.", templateFileName);
             var document = new Document("Project" + ++_projects);
+            // The template's own contents, made in a transaction of the stand-in's, as every change is.
+            using var building = new Transaction(document, "Template");
+            building.Start();
             new Level(document, "Level 1", 0);
             var wallMaterial = Material.Create(document, "Default Wall");
             new WallType(document, "Generic - 200mm", "Basic Wall", WallKind.Basic,
@@ -35,15 +41,24 @@ namespace Autodesk.Revit.ApplicationServices
             new CeilingType(document, "Generic", "Compound Ceiling",
                 Layer(25, MaterialFunctionAssignment.Finish1, ElementId.InvalidElementId));
             new AppearanceAssetElement(document, "Generic", Generic.Create());
-            var view = new ViewFamilyType(document, "3D View");
+            var view = new ViewFamilyType(document, "3D View", ViewFamily.ThreeDimensional);
             new View3D(document, "{3D}", view.Id);
             FillPatternElement.Create(document,
                 new FillPattern("<Solid fill>", FillPatternTarget.Drafting, FillPatternHostOrientation.ToView));
+            building.Commit();
             return document;
         }
 
         /// <summary>A document saved in this process, by its path.</summary>
         public Document OpenDocumentFile(string fileName) => Document.Open(fileName);
+
+        /// <summary>Raises an event: its handlers run with Handling set.</summary>
+        internal void Raise(Action handlers)
+        {
+            _handling++;
+            try { handlers(); }
+            finally { _handling--; }
+        }
 
         static CompoundStructure Layer(double millimetres, MaterialFunctionAssignment function, ElementId material) =>
             CompoundStructure.CreateSimpleCompoundStructure(
@@ -60,7 +75,7 @@ namespace Autodesk.Revit.ApplicationServices
 
         /// <summary>Stand-in only: the host calls this once start-up is over. The sender is the Application.</summary>
         public void RaiseApplicationInitialized() =>
-            ApplicationInitialized?.Invoke(_application, new ApplicationInitializedEventArgs());
+            _application.Raise(() => ApplicationInitialized?.Invoke(_application, new ApplicationInitializedEventArgs()));
     }
 }
 

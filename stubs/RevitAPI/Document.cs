@@ -66,14 +66,17 @@ public class Document
 
     internal ElementId Add(Element element)
     {
-        var id = new ElementId(_nextId++);
-        _elements.Add(id.Value, element);
+        var id = new ElementId(_nextId);
         Record(() => _elements.Remove(id.Value));
+        _nextId++;
+        _elements.Add(id.Value, element);
         return id;
     }
 
-    /// <summary>Notes how to undo a change, when a transaction is open to roll it back.</summary>
-    internal void Record(Action undo) => Active?.Undo.Add(undo);
+    /// <summary>Notes how to undo a change, called before the change: as in Revit, none is made outside a transaction.</summary>
+    internal void Record(Action undo) =>
+        (Active ?? throw new Exceptions.ModificationOutsideTransactionException(
+            "The document cannot be changed while no transaction is open.")).Undo.Add(undo);
 
     public void Paint(ElementId elementId, Face face, ElementId materialId)
     {
@@ -249,15 +252,6 @@ public class FilteredElementCollector : IEnumerable<Element>
 public class ElementSet : IEnumerable<Element>
 {
     readonly List<Element> _elements = new();
-
-    public int Size => _elements.Count;
-
-    public bool Insert(Element element)
-    {
-        if (_elements.Contains(element)) return false;
-        _elements.Add(element);
-        return true;
-    }
 
     public IEnumerator<Element> GetEnumerator() => _elements.GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -26,7 +26,7 @@ public class Category
     public CategoryType CategoryType { get; }
 }
 
-public enum StorageType { None, Integer, Double, String, ElementId }
+public enum StorageType { Double, String, ElementId }
 
 public enum BuiltInParameter
 {
@@ -76,8 +76,6 @@ public class Parameter
     public bool IsReadOnly { get; }
 
     public bool Set(string value) => Store(StorageType.String, value);
-    public bool Set(double value) => Store(StorageType.Double, value);
-    public bool Set(int value) => Store(StorageType.Integer, value);
 
     /// <summary>A material slot takes a material of its own document, or no material.</summary>
     public bool Set(ElementId value)
@@ -161,7 +159,7 @@ public class Element
     public GeometryObject? GetGeometryObjectFromReference(Reference reference) =>
         reference.ElementId != Id
             ? null
-            : get_Geometry(new Options { ComputeReferences = true })?.OfType<Solid>()
+            : get_Geometry(new Options())?.OfType<Solid>()
                 .SelectMany(s => s.Faces).FirstOrDefault(f => f.Index == reference.FaceIndex);
 
     /// <summary>An invalid entity when none of that schema is stored.</summary>
@@ -259,9 +257,14 @@ public class Level : Element
     public double Elevation { get; }
 }
 
+public enum ViewFamily { ThreeDimensional }
+
 public class ViewFamilyType : ElementType
 {
-    internal ViewFamilyType(Document document, string name) : base(document, name, name, null) { }
+    internal ViewFamilyType(Document document, string name, ViewFamily viewFamily) : base(document, name, name, null) =>
+        ViewFamily = viewFamily;
+
+    public ViewFamily ViewFamily { get; }
 }
 
 public class View : Element
@@ -273,6 +276,12 @@ public class View : Element
 public class View3D : View
 {
     internal View3D(Document document, string name, ElementId typeId) : base(document, name, typeId) { }
+
+    /// <summary>A new 3D view of a 3D view family type.</summary>
+    public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) =>
+        document.GetElement(viewFamilyTypeId) is ViewFamilyType { ViewFamily: ViewFamily.ThreeDimensional }
+            ? new View3D(document, "{3D} " + viewFamilyTypeId, viewFamilyTypeId)
+            : throw new Exceptions.ArgumentException($"Element {viewFamilyTypeId} is not a 3D view family type.");
 
     /// <summary>No view templates are made here, so every view is a plain one.</summary>
     public bool IsTemplate => false;

@@ -17,6 +17,12 @@ namespace Autodesk.Revit.Exceptions
         public InvalidOperationException(string message) : base(message) { }
     }
 
+    /// <summary>What a change to a document throws while no transaction is open.</summary>
+    public class ModificationOutsideTransactionException : ApplicationException
+    {
+        public ModificationOutsideTransactionException(string message) : base(message) { }
+    }
+
     /// <summary>What a pick throws when the user presses Esc.</summary>
     public class OperationCanceledException : ApplicationException
     {
@@ -31,8 +37,6 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) => Mode = mode;
-
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 }

@@ -32,7 +32,7 @@ public class UV
 
 public class Options
 {
-    /// <summary>Faces carry a Reference only when this is set.</summary>
+    /// <summary>Asked for by the add-in; the stand-in's faces are found by their references either way.</summary>
     public bool ComputeReferences { get; set; }
     public bool IncludeNonVisibleObjects { get; set; }
 }
@@ -86,16 +86,10 @@ public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-/// <summary>Family geometry placed by reference. The stand-in's elements hold none.</summary>
-public class GeometryInstance : GeometryObject
-{
-    GeometryInstance() { }
-}
-
 public class Solid : GeometryObject
 {
-    internal Solid(Element element, int faceCount, bool withReferences) =>
-        Faces = new FaceArray(Enumerable.Range(0, faceCount).Select(i => new PlanarFace(element, i, withReferences)));
+    internal Solid(Element element, int faceCount) =>
+        Faces = new FaceArray(Enumerable.Range(0, faceCount).Select(i => new PlanarFace(element, i)));
 
     public FaceArray Faces { get; }
 }
@@ -118,28 +112,22 @@ public class FaceArray : IEnumerable<Face>
 /// </summary>
 public abstract class Face : GeometryObject
 {
-    readonly bool _withReference;
-
-    private protected Face(Element element, int index, bool withReference)
+    private protected Face(Element element, int index)
     {
         Element = element;
         Index = index;
-        _withReference = withReference;
     }
 
     internal Element Element { get; }
     internal int Index { get; }
-
-    /// <summary>Null unless the geometry was asked for with ComputeReferences.</summary>
-    public Reference? Reference => _withReference ? new Reference(Element, Index) : null;
 }
 
 public class PlanarFace : Face
 {
-    internal PlanarFace(Element element, int index, bool withReference) : base(element, index, withReference) { }
+    internal PlanarFace(Element element, int index) : base(element, index) { }
 }
 
-public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_SURFACE }
+public enum ElementReferenceType { REFERENCE_TYPE_SURFACE }
 
 /// <summary>A reference to one face of an element.</summary>
 public class Reference

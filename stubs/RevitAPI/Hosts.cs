@@ -2,11 +2,11 @@
 // structures), written for running the add-in on this machine, where Revit cannot be had.
 namespace Autodesk.Revit.DB;
 
-public enum MaterialFunctionAssignment { None, Structure, Substrate, Insulation, Finish1, Finish2, Membrane, StructuralDeck }
+public enum MaterialFunctionAssignment { Structure, Finish1, Finish2, Membrane }
 
 public enum ShellLayerType { Exterior, Interior }
 
-public enum WallKind { Basic, Curtain, Stacked }
+public enum WallKind { Basic }
 
 public class CompoundStructureLayer
 {
@@ -58,7 +58,7 @@ public class HostObjAttributes : ElementType
     private protected HostObjAttributes(Document document, string name, string familyName, Category category,
         CompoundStructure? structure) : base(document, name, familyName, category) => _structure = structure;
 
-    /// <summary>A copy, or null for a type without layers (curtain and stacked walls).</summary>
+    /// <summary>A copy, or null for a type without layers.</summary>
     public CompoundStructure? GetCompoundStructure() => _structure?.Copy();
 
     public void SetCompoundStructure(CompoundStructure structure)
@@ -80,7 +80,7 @@ public class HostObjAttributes : ElementType
 public class WallType : HostObjAttributes
 {
     internal WallType(Document document, string name, string familyName, WallKind kind, CompoundStructure? structure)
-        : base(document, name, familyName, Category.Walls, kind == WallKind.Basic ? structure : null) => Kind = kind;
+        : base(document, name, familyName, Category.Walls, structure) => Kind = kind;
 
     public WallKind Kind { get; }
 }
@@ -114,7 +114,7 @@ public class HostObject : Element
     public override string Name => Document.GetElement(GetTypeId())?.Name ?? "";
 
     public override GeometryElement get_Geometry(Options options) =>
-        new(new GeometryObject[] { new Solid(this, 6, options.ComputeReferences) });
+        new(new GeometryObject[] { new Solid(this, 6) });
 
     private protected override IEnumerable<ElementId> OwnMaterials() =>
         ((Document.GetElement(GetTypeId()) as HostObjAttributes)?.LayerMaterials ?? Enumerable.Empty<ElementId>())

@@ -113,7 +113,7 @@ public class Material : Element
 
 public enum FillPatternTarget { Drafting, Model }
 
-public enum FillPatternHostOrientation { ToView, ToHost }
+public enum FillPatternHostOrientation { ToView }
 
 /// <summary>One family of parallel hatch lines. Lengths are in feet, the angle in radians.</summary>
 public class FillGrid

@@ -3,7 +3,7 @@
 // Revit cannot be had. Schemas are registered process-wide, as Revit keeps them for the session.
 namespace Autodesk.Revit.DB.ExtensibleStorage;
 
-public enum AccessLevel { Public, Vendor, Application }
+public enum AccessLevel { Public, Vendor }
 
 public class Schema
 {
@@ -17,7 +17,7 @@ public class Schema
     }
 
     public Guid GUID { get; }
-    public string SchemaName { get; }
+    internal string SchemaName { get; }
 
     internal IReadOnlyDictionary<string, FieldBuilder> Fields { get; }
 

@@ -20,8 +20,8 @@ public class ForgeTypeId : IEquatable<ForgeTypeId>
 public static class UnitTypeId
 {
     public static ForgeTypeId Millimeters { get; } = new("stand-in.unit:millimeters");
-    public static ForgeTypeId Feet { get; } = new("stand-in.unit:feet");
-    public static ForgeTypeId Inches { get; } = new("stand-in.unit:inches");
+    internal static ForgeTypeId Feet { get; } = new("stand-in.unit:feet");
+    internal static ForgeTypeId Inches { get; } = new("stand-in.unit:inches");
     public static ForgeTypeId General { get; } = new("stand-in.unit:general");
 }
 

@@ -40,7 +40,7 @@ public class DockablePaneProviderData
     public DockablePaneState? InitialState { get; set; }
 }
 
-public enum DockPosition { Top, Bottom, Left, Right, Floating, Tabbed }
+public enum DockPosition { Right }
 
 public class DockablePaneState
 {

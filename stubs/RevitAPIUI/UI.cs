@@ -88,19 +88,24 @@ public class UIApplication
         Controlled = new ControlledApplication(application);
     }
 
-    public Application Application { get; }
+    internal Application Application { get; }
 
     internal ControlledApplication Controlled { get; }
 
     /// <summary>Null until a document is opened.</summary>
     public UIDocument? ActiveUIDocument { get; private set; }
 
-    public event EventHandler<SelectionChangedEventArgs>? SelectionChanged;
+    internal event EventHandler<SelectionChangedEventArgs>? SelectionChanged;
 
-    public event EventHandler<IdlingEventArgs>? Idling;
+    internal event EventHandler<IdlingEventArgs>? Idling;
 
-    /// <summary>Opens a document saved in this process and makes it the active one.</summary>
-    public UIDocument OpenAndActivateDocument(string fileName) => OpenProject(Application.OpenDocumentFile(fileName));
+    /// <summary>
+    /// Opens a document saved in this process and makes it the active one. As in Revit, not while
+    /// an event handler runs; an external event's handler may.
+    /// </summary>
+    public UIDocument OpenAndActivateDocument(string fileName) => Application.Handling
+        ? throw new Exceptions.InvalidOperationException("OpenAndActivateDocument may not be called from inside an event handler.")
+        : OpenProject(Application.OpenDocumentFile(fileName));
 
     /// <summary>Stand-in only: makes a document the active one, as opening it in Revit would.</summary>
     public UIDocument OpenProject(Document document)
@@ -118,8 +123,8 @@ public class UIApplication
     /// <summary>Stand-in only: runs the handlers of the raised external events; returns how many ran.</summary>
     public int RunPendingExternalEvents() => ExternalEvent.RunPending(this);
 
-    /// <summary>Stand-in only: tells the subscribers Revit is idle. The sender is this UIApplication.</summary>
-    public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+    /// <summary>Tells the subscribers Revit is idle. The sender is this UIApplication.</summary>
+    internal void RaiseIdling() => Application.Raise(() => Idling?.Invoke(this, new IdlingEventArgs()));
 
     internal void Register(DockablePaneId id)
     {
@@ -128,7 +133,7 @@ public class UIApplication
     }
 
     internal void OnSelectionChanged(ICollection<ElementId> selected) =>
-        SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(selected));
+        Application.Raise(() => SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(selected)));
 }
 
 /// <summary>What an add-in sees at start-up. The ribbon it builds is kept as data in Tabs.</summary>
@@ -161,7 +166,7 @@ public class UIControlledApplication
     /// <summary>Stand-in only: the providers handed to RegisterDockablePane. None is ever set up, as there is no docking UI here.</summary>
     public IReadOnlyDictionary<DockablePaneId, IDockablePaneProvider> RegisteredPanes => _panes;
 
-    /// <summary>Stand-in only: the same as UIApplication.RaiseIdling.</summary>
+    /// <summary>Stand-in only: tells the subscribers Revit is idle. The sender is the UIApplication.</summary>
     public void RaiseIdling() => _application.RaiseIdling();
 
     public void CreateRibbonTab(string tabName)

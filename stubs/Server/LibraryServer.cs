@@ -109,9 +109,8 @@ public sealed class LibraryServer : IDisposable
                 break;
             case ("GET", ["api", "plugin", "materials", var id, "editor"]):
                 var edited = Owned(request, id);
-                if (edited.Recipe is null) throw new Refusal(404, $"{edited.Name} was not made from a recipe, so the editor cannot open it.");
                 var image = edited.Picture is { } p ? $"data:{p.Type};base64,{Convert.ToBase64String(p.Bytes)}" : null;
-                Json(response, 200, new { id = edited.Id, title = edited.Title, recipe = edited.Recipe, image });
+                Json(response, 200, new { id = edited.Id, title = edited.Title ?? edited.Name, recipe = Recipe(edited), image });
                 break;
             case ("GET", ["api", "plugin", "collection"]):
                 Json(response, 200, new { entries = store.Collection.Select(e => new
@@ -163,9 +162,9 @@ public sealed class LibraryServer : IDisposable
                 response.RedirectLocation = $"http://127.0.0.1:{port}/callback?state={Uri.EscapeDataString(query["state"]!)}&code={code}";
                 break;
             case ("GET", ["create"]):
-                // The browser counts as signed in as the demo account: its saved recipe material opens filled in.
+                // The browser counts as signed in as the demo account: its library material opens filled in.
                 var open = query["material"] is { } wanted ? store.Get(store.Demo, wanted) : null;
-                Page(response, 200, open?.Recipe is null ? Pages.Editor("", Colours.Default) : Pages.Editor(open.Title ?? open.Name, open.Colour));
+                Page(response, 200, open is null ? Pages.Editor("", Colours.Default) : Pages.Editor(open.Title ?? open.Name, open.Colour));
                 break;
             case ("POST", ["create"]):
                 var form = HttpUtility.ParseQueryString(Encoding.UTF8.GetString(Body(request)));
@@ -207,6 +206,9 @@ public sealed class LibraryServer : IDisposable
         m.Id, m.Name, m.Category, m.Measured, m.RevitReady, m.Profiles, m.Texture,
         Thumbnail = Thumbnail(origin, "library", m.Id), Identity = full ? m.Identity : null,
     };
+
+    /// What the editor opens: the recipe a material was made from, or else one of its stored colour.
+    static JsonNode Recipe(Material m) => m.Recipe ?? new JsonObject { ["colour"] = m.Colour };
 
     static string Thumbnail(string origin, string kind, string id) => $"{origin}/api/plugin/thumbnails/{kind}/{Uri.EscapeDataString(id)}";
 

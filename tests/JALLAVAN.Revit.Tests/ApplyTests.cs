@@ -79,13 +79,19 @@ public class ApplyTests
     }
 
     [Fact]
-    public void Without_a_project_or_in_a_family_nothing_is_applied()
+    public void Without_a_project_in_a_family_or_without_a_profile_nothing_is_applied()
     {
         var ui = new UIApplication(new Application());
         Assert.Equal("Open a project first.", Apply(ui, Request()).Error);
 
         ui.OpenProject(new Document("Chair", isFamilyDocument: true));
         Assert.StartsWith("Materials are applied in a project.", Apply(ui, Request()).Error);
+
+        var (project, doc) = Open();
+        project.ActiveUIDocument!.Selection.SetElementIds([Wall(doc).Id]);
+        var bare = Apply(project, new() { Entry = Oak(), PackageFolder = Directory.CreateTempSubdirectory("empty-").FullName });
+        Assert.StartsWith("This folder has no revit-profile.json", bare.Error);
+        Assert.Equal(0, MaterialStore.Count(doc));
     }
 
     [Fact]
@@ -122,21 +128,21 @@ public class ApplyTests
     }
 
     [Fact]
-    public void A_type_of_the_same_name_and_layers_is_reused_and_a_name_taken_otherwise_gets_a_number()
+    public void A_new_type_is_named_from_the_base_type_a_taken_name_gets_a_number_and_the_same_layers_are_reused()
     {
         var doc = Project();
         var type = Layered<WallType>(doc, "Layered", ThreeLayers);
         Layered<WallType>(doc, "Layered · Slate", (100, MaterialFunctionAssignment.Structure));
-        var (first, second, third) = (Wall(doc, type), Wall(doc, type), Wall(doc, type));
+        var (first, second) = (Wall(doc, type), Wall(doc, type));
 
         var oak = NewMaterial(doc, "Oak");
         var made = Change(doc, () => HostMaterial.AssignElements(doc, [first.Id], oak));
         var slate = NewMaterial(doc, "Slate");
-        var numbered = Change(doc, () => HostMaterial.AssignElements(doc, [second.Id], slate));
-        var reused = Change(doc, () => HostMaterial.AssignElements(doc, [third.Id], slate));
+        var retyped = Change(doc, () => HostMaterial.AssignElements(doc, [first.Id], slate));
+        var reused = Change(doc, () => HostMaterial.AssignElements(doc, [second.Id], slate));
 
         Assert.Equal([("Layered · Oak", true)], made.Types);
-        Assert.Equal([("Layered · Slate (2)", true)], numbered.Types);
+        Assert.Equal([("Layered · Slate (2)", true)], retyped.Types);
         Assert.Equal([("Layered · Slate (2)", false)], reused.Types);
     }
 

@@ -59,6 +59,7 @@ public class ImportTests
         var second = Change(doc, () => importer.Import("oak"));
 
         Assert.Equal(("Oak", "oak (2)"), (first.Name, second.Name));
+        Assert.Equal("Oak -brushed-", Change(doc, () => new MaterialImporter(doc, Package()).Import("Oak [brushed]")).Name);
         Assert.Contains("Pattern file missing, skipped: patterns/missing.pat", importer.Notes);
         Assert.Equal(ElementId.InvalidElementId, second.CutForegroundPatternId);
     }
@@ -66,14 +67,15 @@ public class ImportTests
     [Fact]
     public void Identity_reaches_the_material_with_the_classification_as_keynote_and_only_changes_count()
     {
-        var material = NewMaterial(Project(), "Brick");
+        var doc = Project();
+        var material = NewMaterial(doc, "Brick");
         var identity = new ProductIdentity
         {
             Manufacturer = "Kiln & Co", ProductName = "Red Stock", ProductCode = " RS-220 ", Keynote = "",
             Classification = [new ClassificationCode { Code = " " }, new ClassificationCode { Code = "B2010" }],
         };
 
-        Assert.Equal(["Manufacturer", "Model", "Mark", "Keynote"], MaterialImporter.ApplyIdentity(material, identity));
+        Assert.Equal(["Manufacturer", "Model", "Mark", "Keynote"], Change(doc, () => MaterialImporter.ApplyIdentity(material, identity)));
         Assert.Equal("RS-220", material.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)!.AsString());
         Assert.Equal("B2010", material.get_Parameter(BuiltInParameter.KEYNOTE_PARAM)!.AsString());
         Assert.Empty(MaterialImporter.ApplyIdentity(material, identity));
@@ -96,6 +98,21 @@ public class ImportTests
         Assert.Single(((FillPatternElement)doc.GetElement(material.SurfaceForegroundPatternId)!).GetFillPattern().GetFillGrids());
         Assert.Equal((10, 20, 30), (material.Color.Red, material.Color.Green, material.Color.Blue));
         Assert.Empty(MaterialImporter.Refresh(doc, material, Path.Combine(package, "absent")));
+    }
+
+    [Fact]
+    public void A_declared_texture_is_found_beside_the_model_or_by_its_file_name()
+    {
+        var doc = Project();
+        var folder = Directory.CreateTempSubdirectory("model-").FullName;
+        doc.SaveAs(Path.Combine(folder, "model.rvt"), new SaveAsOptions());
+        Directory.CreateDirectory(Path.Combine(folder, "maps"));
+        File.WriteAllText(Path.Combine(folder, "maps", "oak.png"), "");
+        File.WriteAllText(Path.Combine(folder, "slate.png"), "");
+
+        Assert.Equal(Path.Combine(folder, "maps", "oak.png"), ProjectMaterials.Locate("maps/oak.png", doc));
+        Assert.Equal(Path.Combine(folder, "slate.png"), ProjectMaterials.Locate("/another/machine/slate.png | x.png", doc));
+        Assert.Null(ProjectMaterials.Locate("maps/none.png", doc));
     }
 
     static string Pat(string text)

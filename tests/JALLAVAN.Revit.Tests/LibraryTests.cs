@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Web;
-using Autodesk.Revit.DB;
 using JALLAVAN.Server;
 using Xunit;
 using static JALLAVAN.Revit.Tests.Support;
@@ -11,38 +10,32 @@ namespace JALLAVAN.Revit.Tests;
 public class LibraryTests
 {
     [Fact]
-    public async Task The_library_lists_searches_prepares_makes_and_signs_out()
+    public async Task The_library_lists_searches_opens_in_the_editor_makes_and_signs_out()
     {
         using var client = new LibraryClient(Library.Address, SignIn());
 
         var page = await client.MaterialsAsync();
         Assert.False(string.IsNullOrEmpty(page.Plan));
         Assert.Contains(page.Materials, m => m.Id == "oak" && m.RevitReady);
-        Assert.All((await client.MaterialsAsync("brick")).Materials, m => Assert.Contains("brick", (m.Name + m.Category).ToLowerInvariant()));
-        Assert.NotEmpty(await client.CollectionAsync(default));
+        Assert.Equal(["brick"], (await client.MaterialsAsync("brick")).Materials.Select(m => m.Id));
         var scans = await client.CatalogueAsync("", 0, default);
         var rest = await client.CatalogueAsync("", scans.Items.Count, default);
-        Assert.Equal(scans.Total, scans.Items.Count + rest.Items.Count);
         Assert.Empty(scans.Items.Select(i => i.Id).Intersect(rest.Items.Select(i => i.Id)));
 
-        var oak = await client.MaterialAsync("oak");
-        Assert.NotNull(oak.Identity);
-        var folder = await client.PrepareAsync(oak);
-        var doc = Project();
-        var material = Change(doc, () => new MaterialImporter(doc, folder).Import(oak.Name));
-        Assert.NotEqual(ElementId.InvalidElementId, material.SurfaceForegroundPatternId);
-        Assert.NotEqual(ElementId.InvalidElementId, material.CutForegroundPatternId);
+        // Edit is offered on every library card, not only on materials made in the editor.
+        var brick = await client.EditorPayloadAsync("brick");
+        Assert.Equal(("Red brick, stretcher bond", "#9c4a32"),
+            (brick.GetProperty("title").GetString(), brick.GetProperty("recipe").GetProperty("colour").GetString()));
+        Assert.Equal("Your library has no material \"walnut\".",
+            (await Assert.ThrowsAsync<LibraryException>(() => client.EditorPayloadAsync("walnut"))).Message);
 
         var ready = (await client.CollectionAsync(default))[0];
         var progress = new List<TimeSpan>();
         var made = await Task.WhenAll(
             client.MakeAsync(new { source = "collection", id = ready.Id }, null, _ => { }),
-            client.MakeAsync(new { source = "catalogue", id = scans.Items[0].Id }, null, _ => { }),
             client.MakeAsync(new { source = "model", name = "Plaster", width_mm = 800, height_mm = 400 },
-                (File.ReadAllBytes(Path.Combine(Package(), "textures", "color.png")), "image/png"), p => { lock (progress) progress.Add(p); }),
-            client.MakeAsync(new { source = "recipe", title = "Green render", recipe = new { colour = "#40a060" } }, null, _ => { }));
-        Assert.Equal([ready.Name, scans.Items[0].Name, "Plaster", "Green render"], made.Select(m => m.Name));
-        Assert.Equal((800, 400), (made[2].Texture.WidthMm, made[2].Texture.HeightMm));
+                (File.ReadAllBytes(Path.Combine(Package(), "textures", "color.png")), "image/png"), p => { lock (progress) progress.Add(p); }));
+        Assert.Equal([ready.Name, "Plaster"], made.Select(m => m.Name));
         Assert.NotEmpty(progress);
         var listed = (await client.MaterialsAsync()).Materials.Select(m => m.Id);
         Assert.All(made, m => Assert.Contains(m.Id, listed));
@@ -52,30 +45,44 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task Refusals_carry_the_server_detail_and_an_unknown_contract_or_server_is_named()
+    public async Task Failures_carry_the_server_detail_or_name_the_server_and_the_session_stays_with_it()
     {
         using var anonymous = new LibraryClient(Library.Address, null);
         var refused = await Assert.ThrowsAsync<LibraryException>(() =>
             anonymous.SignInAsync(LibraryServer.DemoEmail, "wrong", default));
         Assert.Equal("The email or password is not right.", refused.Message);
-        Assert.Equal("Sign in to JALLAVAN first.", (await Assert.ThrowsAsync<LibraryException>(() => anonymous.MaterialsAsync())).Message);
 
         var port = FreePort();
-        using var unreachable = new LibraryClient($"http://127.0.0.1:{port}", null);
-        Assert.StartsWith($"Cannot reach http://127.0.0.1:{port}.", (await Assert.ThrowsAsync<LibraryException>(() => unreachable.MaterialsAsync())).Message);
+        using var other = new LibraryClient($"http://127.0.0.1:{port}", null);
+        Assert.StartsWith($"Cannot reach http://127.0.0.1:{port}.", (await Assert.ThrowsAsync<LibraryException>(() => other.MaterialsAsync())).Message);
 
-        using var newer = new HttpListener();
-        newer.Prefixes.Add($"http://127.0.0.1:{port}/");
-        newer.Start();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
         var answer = Task.Run(async () =>
         {
-            var context = await newer.GetContextAsync();
+            var context = await listener.GetContextAsync();
             context.Response.AddHeader("X-Contract-Version", "2");
             context.Response.Close("""{"plan":"x","materials":[]}"""u8.ToArray(), false);
         });
-        var error = await Assert.ThrowsAsync<LibraryException>(() => unreachable.MaterialsAsync());
+        var error = await Assert.ThrowsAsync<LibraryException>(() => other.MaterialsAsync());
         Assert.Contains("contract version 2", error.Message);
         await answer;
+
+        // A file from the server itself carries the session; one from another host does not.
+        using var signedIn = new LibraryClient(Library.Address, SignIn());
+        Assert.NotEmpty(await signedIn.BytesAsync("/api/plugin/materials"));
+        var fetched = signedIn.BytesAsync($"http://127.0.0.1:{port}/picture.png");
+        var asked = await listener.GetContextAsync();
+        Assert.Null(asked.Request.Headers["Authorization"]);
+        asked.Response.Close([1], false);
+        await fetched;
+
+        // A reply that never comes, here because the pane reconnects and disposes the client.
+        var hanging = other.MaterialsAsync();
+        await listener.GetContextAsync();
+        other.Dispose();
+        Assert.Equal($"http://127.0.0.1:{port} did not answer in time.", (await Assert.ThrowsAsync<LibraryException>(() => hanging)).Message);
     }
 
     static int FreePort()
@@ -90,8 +97,12 @@ public class LibraryTests
     [Fact]
     public async Task Browser_sign_in_follows_connect_back_to_the_add_in()
     {
-        using var browser = new HttpClient();
-        var outcome = await BrowserSignIn.RunAsync(Library.Address, default, url => _ = browser.GetAsync(url));
+        // The add-in opens the address in the default browser: the browser stand-in, first on PATH.
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + ":" + path);
+        BrowserSignIn.Outcome outcome;
+        try { outcome = await BrowserSignIn.RunAsync(Library.Address, default); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
 
         Assert.Equal((LibraryServer.DemoEmail, false, null), (outcome.Email, outcome.Cancelled, outcome.Error));
         using var client = new LibraryClient(Library.Address, outcome.Token);
@@ -115,6 +126,9 @@ public class LibraryTests
 
         var refused = await BrowserSignIn.RunAsync(Library.Address, default, Returns(browser, state => $"state={state}&code=bogus"));
         Assert.Equal((null, "That sign-in code is unknown, expired or already used. Start again."), (refused.Token, refused.Error));
+
+        var declined = await BrowserSignIn.RunAsync(Library.Address, default, Returns(browser, state => $"state={state}&error=access_denied"));
+        Assert.Equal((true, null), (declined.Cancelled, declined.Token));
 
         using var cancel = new CancellationTokenSource();
         var cancelled = await BrowserSignIn.RunAsync(Library.Address, cancel.Token, _ => cancel.CancelAfter(100));

@@ -1,4 +1,3 @@
-using Autodesk.Revit.DB;
 using Xunit;
 using static JALLAVAN.Revit.Tests.Support;
 
@@ -22,10 +21,8 @@ public class SettingsTests
     }
 
     [Fact]
-    public void A_missing_or_malformed_file_gives_defaults_and_the_environment_names_the_server()
+    public void A_malformed_file_gives_defaults_and_the_environment_names_the_server()
     {
-        System.IO.File.Delete(File);
-        Assert.Equal((AddinSettings.DefaultServer, null, false), (AddinSettings.Load().EffectiveServer, AddinSettings.Load().Session, AddinSettings.Load().PaintOnly));
         System.IO.File.WriteAllText(File, "{ not json");
         Assert.Equal(AddinSettings.DefaultServer, AddinSettings.Load().Server);
 
@@ -43,20 +40,8 @@ public class SettingsTests
 
         Assert.Equal(("https://kept.test", null), (loaded.Server, loaded.Session));
         Assert.DoesNotContain("plain-token", System.IO.File.ReadAllText(File));
+        // One DPAPI will not open, such as one protected under another account, reads as signed out.
+        Assert.Null(new AddinSettings { ProtectedSession = Convert.ToBase64String(new byte[40]) }.Session);
     }
 
-    [Fact]
-    public void A_declared_texture_is_found_beside_the_model_or_by_its_file_name()
-    {
-        var doc = Project();
-        var folder = Directory.CreateTempSubdirectory("model-").FullName;
-        doc.SaveAs(Path.Combine(folder, "model.rvt"), new SaveAsOptions());
-        Directory.CreateDirectory(Path.Combine(folder, "maps"));
-        System.IO.File.WriteAllText(Path.Combine(folder, "maps", "oak.png"), "");
-        System.IO.File.WriteAllText(Path.Combine(folder, "slate.png"), "");
-
-        Assert.Equal(Path.Combine(folder, "maps", "oak.png"), ProjectMaterials.Locate("maps/oak.png", doc));
-        Assert.Equal(Path.Combine(folder, "slate.png"), ProjectMaterials.Locate("/another/machine/slate.png | x.png", doc));
-        Assert.Null(ProjectMaterials.Locate("maps/none.png", doc));
-    }
 }

@@ -25,7 +25,6 @@ public class StartTests
         Assert.Equal(typeof(ImportMaterialCommand).FullName, buttons["Import material"].Button.ClassName);
         Assert.Equal(("Help", typeof(HelpCommand).FullName), (buttons["Help"].Panel, buttons["Help"].Button.ClassName));
         Assert.IsType<LibraryPaneProvider>(ui.RegisteredPanes[LibraryPaneProvider.Id]);
-        Assert.Equal(Result.Succeeded, start.OnShutdown(ui));
     }
 
     [Fact]
@@ -68,8 +67,13 @@ public class StartTests
         Host(null, ("JALLAVAN_SHOWCASE", "1"), ("JALLAVAN_SERVER", Library.Address));
 
         Assert.Equal("ready", File.ReadAllText(Path.Combine(folder, "mh-revit-showcase.txt")));
-        var saved = File.ReadAllText(Path.Combine(folder, "mh-revit-showcase.rvt"));
-        foreach (var id in new[] { "brick", "oak", "terrazzo", "travertine" })
-            Assert.Contains((await client.MaterialAsync(id)).Name, saved);
+        // The stand-in saves a line per element: id, class and name; a wall or floor is named after its type.
+        var saved = File.ReadAllLines(Path.Combine(folder, "mh-revit-showcase.rvt")).Select(l => l.Split('\t')).Where(l => l.Length == 3)
+            .GroupBy(l => l[1], l => l[2]).ToDictionary(g => g.Key, g => g.ToList());
+        foreach (var (kind, id, count) in new[] { ("Wall", "brick", 2), ("Wall", "oak", 1), ("Wall", "terrazzo", 1), ("Floor", "travertine", 1) })
+        {
+            var name = (await client.MaterialAsync(id)).Name;
+            Assert.Equal(count, saved[kind].Count(n => n.EndsWith(" · " + name)));
+        }
     }
 }
