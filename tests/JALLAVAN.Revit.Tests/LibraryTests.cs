@@ -73,14 +73,14 @@ public class LibraryTests
         using var signedIn = new LibraryClient(Library.Address, SignIn());
         Assert.NotEmpty(await signedIn.BytesAsync("/api/plugin/materials"));
         var fetched = signedIn.BytesAsync($"http://127.0.0.1:{port}/picture.png");
-        var asked = await listener.GetContextAsync();
+        var asked = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Null(asked.Request.Headers["Authorization"]);
         asked.Response.Close([1], false);
         await fetched;
 
         // A reply that never comes, here because the pane reconnects and disposes the client.
         var hanging = other.MaterialsAsync();
-        await listener.GetContextAsync();
+        await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
         other.Dispose();
         Assert.Equal($"http://127.0.0.1:{port} did not answer in time.", (await Assert.ThrowsAsync<LibraryException>(() => hanging)).Message);
     }
