@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace JALLAVAN.Revit;
 
@@ -59,6 +60,7 @@ public sealed class AddinSettings
     public string? ProtectedSession { get; set; }
 
     /// <summary>The session, in memory only.</summary>
+    [JsonIgnore]
     public string? Session
     {
         // A session that cannot be decrypted, for example one copied from another Windows account,

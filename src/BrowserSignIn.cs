@@ -165,7 +165,11 @@ public static class BrowserSignIn
         catch (HttpRequestException e) { throw new LibraryException($"Cannot reach {server}. {e.Message}"); }
         using var ownedResponse = response;
 
-        using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancel).ConfigureAwait(false));
+        JsonDocument parsed;
+        // A reply that is not JSON, such as a proxy's error page, fails the sign-in like a refusal.
+        try { parsed = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancel).ConfigureAwait(false)); }
+        catch (JsonException) { throw new LibraryException("Sign-in failed."); }
+        using var document = parsed;
         var root = document.RootElement;
         // Shows the server's "detail" when it is a string, otherwise a generic line.
         if (!response.IsSuccessStatusCode)

@@ -1019,9 +1019,9 @@ public sealed class LibraryPane : UserControl
         });
         _applyEvent.Raise();
         RevitWake.Poke();
-        // The library is reloaded without waiting, so a new or edited card appears while Revit
-        // works.
-        _ = LoadAsync(_search.Text);
+        // The library, when it is the tab showing, is reloaded without waiting, so a new or edited
+        // card appears while Revit works.
+        if (_tab == Tab.Library) _ = LoadAsync(_search.Text);
         if (wait)
         {
             Notice(_settings.PaintOnly
@@ -1135,9 +1135,11 @@ public sealed class LibraryPane : UserControl
     {
         // A sign-in still waiting is cancelled, so only the newest one can complete.
         _browserSignIn?.Cancel();
-        _browserSignIn = new CancellationTokenSource();
+        var attempt = _browserSignIn = new CancellationTokenSource();
         Notice("Finish signing in in your browser — Google or email, whichever you use on JALLAVAN.");
-        var outcome = await BrowserSignIn.RunAsync(_settings.EffectiveServer, _browserSignIn.Token);
+        var outcome = await BrowserSignIn.RunAsync(_settings.EffectiveServer, attempt.Token);
+        // A sign-in replaced by a newer one says nothing over the newer one's notice.
+        if (attempt != _browserSignIn) return;
         if (outcome.Token != null)
         {
             // The browser may not return an email; it is stored as empty and shown as "Signed in".

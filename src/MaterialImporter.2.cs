@@ -37,19 +37,22 @@ public sealed class MaterialImporter
     /// </summary>
     public Material Import(string materialName)
     {
+        // The material name is made unique against existing materials, so importing the same
+        // package twice yields "Name (2)" rather than failing. Textures and patterns go under that
+        // name, so they never replace another material's.
+        string name = UniqueName(materialName);
+
         // Textures must live somewhere the model keeps on disk, or the appearance breaks
         // the moment the package folder moves. Copy next to the saved project.
-        string textureFolder = CopyTextures(materialName);
+        string textureFolder = CopyTextures(name);
 
-        FillPatternElement? surface = LoadPattern(_profile.Patterns.Surface, materialName, FillPatternTarget.Model);
+        FillPatternElement? surface = LoadPattern(_profile.Patterns.Surface, name, FillPatternTarget.Model);
         FillPatternElement? cut = LoadPattern(
             PreferredDraftingPattern(),
-            materialName + " (cut)",
+            name + " (cut)",
             FillPatternTarget.Drafting);
 
-        // The material name is made unique against existing materials, so importing the same
-        // package twice yields "Name (2)" rather than failing.
-        ElementId materialId = Material.Create(_doc, UniqueName(materialName));
+        ElementId materialId = Material.Create(_doc, name);
         var material = (Material)_doc.GetElement(materialId);
 
         if (surface is not null)

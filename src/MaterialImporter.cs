@@ -35,20 +35,22 @@ public sealed class MaterialImporter
     /// <summary>Create a new material populated from the package.</summary>
     public Material Import(string materialName)
     {
+        // A taken name gets a counter, so importing "Oak" twice gives "Oak" and then "Oak (2)".
+        // Textures and patterns go under that name, so they never replace another material's.
+        string name = UniqueName(materialName);
         // Textures are copied before the material exists so the appearance can point its bitmaps
         // at the copied folder.
-        string textureFolder = CopyTextures(materialName);
+        string textureFolder = CopyTextures(name);
         // Both patterns are optional: a package with no drafting entry, or no patterns at all
         // (a colour and a roughness map), still makes a usable material.
-        FillPatternElement surface = LoadPattern(_profile.Patterns.Surface, materialName,
+        FillPatternElement surface = LoadPattern(_profile.Patterns.Surface, name,
             FillPatternTarget.Model);
         // The " (cut)" suffix gives the drafting pattern a different name from the surface
         // pattern, which carries the bare material name.
         FillPatternElement cut = LoadPattern(PreferredDraftingPattern(),
-            materialName + " (cut)", FillPatternTarget.Drafting);
+            name + " (cut)", FillPatternTarget.Drafting);
 
-        // A taken name gets a counter, so importing "Oak" twice gives "Oak" and then "Oak (2)".
-        ElementId id = Material.Create(_doc, UniqueName(materialName));
+        ElementId id = Material.Create(_doc, name);
         Material material = (Material)_doc.GetElement(id);
         if (surface != null) material.SurfaceForegroundPatternId = surface.Id;
         if (cut != null) material.CutForegroundPatternId = cut.Id;

@@ -12,8 +12,8 @@ namespace JALLAVAN.Revit;
 ///     angle, x-origin, y-origin, shift, offset [, dash, gap, ...]
 ///
 /// with angle in degrees, offsets in millimetres, dash lengths measured
-/// along the line and alternating draw/skip. A negative offset is read as
-/// its magnitude.
+/// along the line and alternating draw/skip, a skip written negative. A
+/// negative offset is read as its magnitude, with the shift negated to match.
 /// </summary>
 public static class PatFile
 {
@@ -75,16 +75,18 @@ public static class PatFile
             {
                 continue; // Zero offset is a degenerate repeat interval.
             }
-            // The sign is discarded because the header states that a negative offset is read as
-            // its magnitude.
+            // Negating offset and shift together describes the same family of lines, so only the
+            // sign convention changes.
             if (grid.Offset < 0)
             {
                 grid.Offset = -grid.Offset;
+                grid.Shift = -grid.Shift;
             }
             var segments = new List<double>();
             for (var i = 5; i < values.Length; i++)
             {
-                segments.Add(values[i] / MillimetresPerFoot);
+                // A gap is written negative; Revit takes every segment as a positive length.
+                segments.Add(Math.Abs(values[i]) / MillimetresPerFoot);
             }
             // With no dash values the line stays continuous. SetSegments is only called when there
             // is at least one segment.

@@ -50,6 +50,7 @@ public static partial class Showcase
 
     private static void Build(Application app)
     {
+        Document? doc = null;
         try
         {
             var settings = AddinSettings.Load();
@@ -58,7 +59,7 @@ public static partial class Showcase
             // async results are taken by blocking.
             var materials = client.MaterialsAsync().GetAwaiter().GetResult().Materials;
 
-            var doc = app.NewProjectDocument(SelfTest.FindTemplate(app));
+            doc = app.NewProjectDocument(SelfTest.FindTemplate(app));
             var faces = new Dictionary<string, List<ElementId>>();
 
             using (var tx = new Transaction(doc, "Showcase room"))
@@ -129,6 +130,7 @@ public static partial class Showcase
             doc.SaveAs(_saved, new SaveAsOptions { OverwriteExistingFile = true });
             // Already saved, so it closes without saving again.
             doc.Close(false);
+            doc = null;
 
             _ui!.Idling += Present;
             _ui.Idling += Settle;
@@ -137,6 +139,8 @@ public static partial class Showcase
         {
             // Failures become a status line instead of escaping into Revit's startup.
             Write($"error: {failure.GetType().Name}: {failure.Message}");
+            // A model made before the failure is closed, not left open in the session.
+            doc?.Close(false);
         }
     }
 

@@ -51,14 +51,19 @@ public class ImportTests
     }
 
     [Fact]
-    public void Importing_again_gives_a_unique_name_and_a_missing_pattern_is_a_note()
+    public void Importing_again_gives_a_unique_name_leaves_the_first_alone_and_a_missing_pattern_is_a_note()
     {
         var doc = Project();
         var first = Change(doc, () => new MaterialImporter(doc, Package()).Import("Oak"));
-        var importer = new MaterialImporter(doc, Package(drafting: "patterns/missing.pat"));
-        var second = Change(doc, () => importer.Import("oak"));
+        var package = Package(drafting: "patterns/missing.pat");
+        File.WriteAllText(Path.Combine(package, "patterns", "surface.pat"), "*Tile\n0, 0,0, 0,150\n");
+        var importer = new MaterialImporter(doc, package);
+        var second = Change(doc, () => importer.Import("Oak"));
 
-        Assert.Equal(("Oak", "oak (2)"), (first.Name, second.Name));
+        Assert.Equal(("Oak", "Oak (2)"), (first.Name, second.Name));
+        // The second package's pattern stands under its own name; the first material keeps its own.
+        Assert.Equal(2, ((FillPatternElement)doc.GetElement(first.SurfaceForegroundPatternId)!).GetFillPattern().GetFillGrids().Count);
+        Assert.Equal("oak (3)", Change(doc, () => new MaterialImporter(doc, Package()).Import("oak")).Name);
         Assert.Equal("Oak -brushed-", Change(doc, () => new MaterialImporter(doc, Package()).Import("Oak [brushed]")).Name);
         Assert.Contains("Pattern file missing, skipped: patterns/missing.pat", importer.Notes);
         Assert.Equal(ElementId.InvalidElementId, second.CutForegroundPatternId);
