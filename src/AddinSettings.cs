@@ -51,8 +51,8 @@ public sealed class AddinSettings
     /// </summary>
     [JsonIgnore]
     public string EffectiveServer =>
-        (System.Environment.GetEnvironmentVariable("JALLAVAN_SERVER") is { Length: > 0 } d
-            ? d : Server).TrimEnd('/');
+        (System.Environment.GetEnvironmentVariable("JALLAVAN_SERVER") is { Length: > 0 } env
+            ? env : Server).TrimEnd('/');
 
     public static AddinSettings Load()
     {

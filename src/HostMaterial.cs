@@ -193,7 +193,7 @@ public static class HostMaterial
 			.Where(i => layers[i].Function != MaterialFunctionAssignment.Membrane && layers[i].Width > 0)
 			.ToList();
 		if (real.Count == 0) return -1;
-		bool curtain = host is Ceiling;
+		bool ceiling = host is Ceiling;
 		// The layer is chosen from the real layers only. For example, with [membrane, brick,
 		// block], Exterior gives 1 and Interior gives 2.
 		return side switch
@@ -201,7 +201,7 @@ public static class HostMaterial
 			Side.Exterior => real.First(),
 			Side.Interior => real.Last(),
 			// Side unknown: a ceiling is seen from below, so its last layer; anything else its first.
-			_ => curtain ? real.Last() : real.First(),
+			_ => ceiling ? real.Last() : real.First(),
 		};
 	}
 

@@ -28,10 +28,10 @@ public class ImportMaterialCommand : IExternalCommand
 			// gives "Oak".
 			var name = Path.GetFileName(folder.TrimEnd(Path.DirectorySeparatorChar));
 			// If Import throws, the uncommitted transaction is rolled back when it is disposed.
-			using var paint = new Transaction(doc, "Import JALLAVAN material");
-			paint.Start();
+			using var transaction = new Transaction(doc, "Import JALLAVAN material");
+			transaction.Start();
 			var material = importer.Import(name);
-			paint.Commit();
+			transaction.Commit();
 			Report(material, importer.Notes);
 			return Result.Succeeded;
 		}

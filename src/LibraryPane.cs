@@ -546,7 +546,7 @@ public sealed class LibraryPane : UserControl
         };
         StyleChip(save);
         save.Click += async (_, _) => await SaveAsync(entry);
-        var card = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        var action = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         if (entry.LibraryId != null)
         {
             // Already in the library: the way to change it is to edit the library material, which
@@ -559,16 +559,16 @@ public sealed class LibraryPane : UserControl
             StyleChip(edit);
             var id = entry.LibraryId;
             edit.Click += (_, _) => OpenEditor(id, entry.Name);
-            card.Children.Add(edit);
+            action.Children.Add(edit);
         }
         else
         {
-            card.Children.Add(save);
+            action.Children.Add(save);
         }
-        Grid.SetColumn(card, 2);
+        Grid.SetColumn(action, 2);
         // Exactly one button goes here: Edit for a material already in the library, or Save for
         // one that is not.
-        row.Children.Add(card);
+        row.Children.Add(action);
 
         return new Border
         {
@@ -843,7 +843,7 @@ public sealed class LibraryPane : UserControl
     /// Has JALLAVAN make a library material — from a collection model, a Poly Haven scan, or
     /// one of this project's own materials — and applies it when asked.
     /// </summary>
-    async Task<bool> MakeAsync(string key, string name, object spec, (byte[] Data, string File)? picture = null, bool apply = false)
+    async Task<bool> MakeAsync(string key, string name, object spec, (byte[] Data, string Type)? picture = null, bool apply = false)
     {
         // Sign-in is checked before the busy marker is set, so a refusal leaves every card usable.
         if (_busyId != null) return false;
@@ -884,7 +884,7 @@ public sealed class LibraryPane : UserControl
         // The extent is Revit's size for the texture, sent with the picture so the library
         // material repeats at the same size.
         var (width, height) = ProjectMaterials.Extent(entry);
-        (byte[] Data, string File) picture;
+        (byte[] Data, string Type) picture;
         // The texture is read off the UI thread. Only the listed read failures become a notice;
         // any other exception propagates.
         try { picture = await Task.Run(() => ProjectMaterials.Picture(entry)); }

@@ -18,21 +18,21 @@ public static class RevitTexture
         BitmapSource image = frame.Format == PixelFormats.Bgra32
             ? frame
             : new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
-        var n = image.PixelWidth;
-        var m = image.PixelHeight;
-        var src = new byte[n * m * 4];
-        image.CopyPixels(src, n * 4, 0);
+        var sourceWidth = image.PixelWidth;
+        var sourceHeight = image.PixelHeight;
+        var src = new byte[sourceWidth * sourceHeight * 4];
+        image.CopyPixels(src, sourceWidth * 4, 0);
 
         // An edge that exactly repeats the one it joins comes from a tiling
         // source: drop it before resampling, so the resample spreads the
         // real data rather than doubling one column of it.
-        var seamless = n > 2 && m > 2 && RepeatsFirst(src, n, m);
-        int width = seamless ? n - 1 : n, height = seamless ? m - 1 : m;
+        var seamless = sourceWidth > 2 && sourceHeight > 2 && RepeatsFirst(src, sourceWidth, sourceHeight);
+        int width = seamless ? sourceWidth - 1 : sourceWidth, height = seamless ? sourceHeight - 1 : sourceHeight;
         var w = Power(width);
         var h = Power(height);
         // The file is copied byte for byte, so the target keeps the source's format rather than
         // becoming PNG.
-        if (!seamless && w == n && m == h)
+        if (!seamless && w == sourceWidth && sourceHeight == h)
         {
             // Already loadable: keep the file as-is.
             File.Copy(source, target, overwrite: true);
@@ -48,10 +48,10 @@ public static class RevitTexture
             var vIn = (yOut + 0.5) * height / h - 0.5;
             var y0 = (int)Math.Floor(vIn);
             var fy = vIn - y0;
-            // Rows step by n rather than width, because the dropped seam column is still in the
-            // buffer.
-            var r0 = Wrap(y0, height) * n;
-            var r1 = Wrap(y0 + 1, height) * n;
+            // Rows step by sourceWidth rather than width, because the dropped seam column is still
+            // in the buffer.
+            var r0 = Wrap(y0, height) * sourceWidth;
+            var r1 = Wrap(y0 + 1, height) * sourceWidth;
             for (var xOut = 0; xOut < w; xOut++)
             {
                 var uIn = (xOut + 0.5) * width / w - 0.5;

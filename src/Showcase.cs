@@ -27,7 +27,7 @@ public static partial class Showcase
     /// Revit stores lengths in feet, so P and Make divide millimetres by 304.8. For example, 6000
     /// mm becomes about 19.69 ft.
     /// </summary>
-    private const double Mm = 304.8;
+    private const double MillimetresPerFoot = 304.8;
 
     private static UIControlledApplication? _ui;
     private static string _saved = "";
@@ -46,7 +46,7 @@ public static partial class Showcase
     }
 
     private static XYZ P(double x, double y, double z = 0) =>
-        new(x / Mm, y / Mm, z / Mm);
+        new(x / MillimetresPerFoot, y / MillimetresPerFoot, z / MillimetresPerFoot);
 
     private static void Build(Application app)
     {
@@ -60,7 +60,7 @@ public static partial class Showcase
             var materials = client.MaterialsAsync().GetAwaiter().GetResult().Materials;
 
             doc = app.NewProjectDocument(SelfTest.FindTemplate(app));
-            var faces = new Dictionary<string, List<ElementId>>();
+            var hosts = new Dictionary<string, List<ElementId>>();
 
             using (var tx = new Transaction(doc, "Showcase room"))
             {
@@ -80,16 +80,16 @@ public static partial class Showcase
                 var wallType = generic.Id;
 
                 Wall Make(XYZ a, XYZ b, double height) => Wall.Create(
-                    doc, Line.CreateBound(a, b), wallType, level.Id, height / Mm, 0, false, false
+                    doc, Line.CreateBound(a, b), wallType, level.Id, height / MillimetresPerFoot, 0, false, false
                 );
 
-                faces["brick"] =
+                hosts["brick"] =
                 [
                     Make(P(0, 4500), P(6000, 4500), 2800).Id,
                     Make(P(0, 0), P(0, 4500), 2800).Id,  // the west wall is the subject
                 ];
-                faces["oak"] = [Make(P(6000, 1800), P(6000, 4500), 2800).Id];
-                faces["terrazzo"] = [Make(P(1200, 3700), P(3900, 3700), 450).Id];
+                hosts["oak"] = [Make(P(6000, 1800), P(6000, 4500), 2800).Id];
+                hosts["terrazzo"] = [Make(P(1200, 3700), P(3900, 3700), 450).Id];
 
                 var floorKind = new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>()
                     .First(t => !t.IsFoundationSlab).Id;
@@ -100,7 +100,7 @@ public static partial class Showcase
                     Line.CreateBound(P(6000, 4500), P(0, 4500)),
                     Line.CreateBound(P(0, 4500), P(0, 0)),
                 ]);
-                faces["travertine"] = [Floor.Create(doc, [rectangle], floorKind, level.Id).Id];
+                hosts["travertine"] = [Floor.Create(doc, [rectangle], floorKind, level.Id).Id];
 
                 tx.Commit();
             }
@@ -110,7 +110,7 @@ public static partial class Showcase
                 tx.Start();
                 // Keys are library material ids. An id that is missing or not RevitReady is
                 // skipped, and its elements keep their default material.
-                foreach (var (id, elements) in faces)
+                foreach (var (id, elements) in hosts)
                 {
                     var material = materials.FirstOrDefault(m => m.Id == id && m.RevitReady);
                     if (material == null)
