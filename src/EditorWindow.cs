@@ -184,7 +184,7 @@ public sealed class EditorWindow : Window
 			var picture = Picture(data.TryGetProperty("image", out var img) ? img.GetString() : null);
 			Post("progress", new { elapsed = 0 });
 			var made = await _client().MakeAsync(new { source = "recipe", title, recipe }, picture,
-				s => base.Dispatcher.InvokeAsync(() => Post("progress", new { elapsed = (int)s.TotalSeconds })));
+				s => Dispatcher.InvokeAsync(() => Post("progress", new { elapsed = (int)s.TotalSeconds })));
 			// This records whether the save started from a new material before _made runs. An
 			// empty string means new.
 			var replaced = _materialId ?? "";

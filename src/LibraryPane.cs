@@ -32,8 +32,7 @@ public sealed class LibraryPane : UserControl
     static readonly Brush Rule = Hex("#e6e4ef");
     static readonly Brush Ground = Hex("#f6f5f9");
     static readonly Brush Paper = Brushes.White;
-    const string MarkHex = "#3900ef";
-    static readonly Brush Mark = Hex(MarkHex);
+    static readonly Brush Mark = Hex("#3900ef");
     static readonly Brush MarkSoft = Hex("#ece7ff");
     static readonly Brush Danger = Hex("#b3261e");
 
@@ -54,7 +53,7 @@ public sealed class LibraryPane : UserControl
     readonly TextBox _search = new();
     readonly TextBlock _searchHint = new();
     readonly TextBlock _target = new();
-    readonly Ellipse _targetDot = new() { Width = 7, Height = 7, Fill = Hex("#9a96ab") };
+    readonly Ellipse _targetDot = new() { Width = 7, Height = 7, Fill = Faint };
     readonly RadioButton _asElement = new() { Content = "Element's material", GroupName = "mh-mode" };
     readonly RadioButton _asPaint = new() { Content = "Paint on faces", GroupName = "mh-mode" };
     readonly Dictionary<Tab, Button> _tabButtons = new();
@@ -518,7 +517,7 @@ public sealed class LibraryPane : UserControl
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         text.Children.Add(new TextBlock { Text = entry.Name, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
         var subtitle = entry.TexturePath != null
-            ? $"Texture {Size(ProjectMaterials.Extent(entry).Item1, ProjectMaterials.Extent(entry).Item2)}"
+            ? $"Texture {Size(ProjectMaterials.Extent(entry).width, ProjectMaterials.Extent(entry).height)}"
             : entry.MissingTexture != null ? $"Texture not found on this computer: {System.IO.Path.GetFileName(entry.MissingTexture)}"
             : "Colour only";
         if (entry.Class != null) subtitle = $"{entry.Class} · {subtitle}";
@@ -1343,7 +1342,7 @@ public sealed class LibraryPane : UserControl
     /// <summary>A TextBox with a hint drawn behind it while it is empty.</summary>
     static Grid Placeholder(TextBox box, TextBlock label)
     {
-        label.Foreground = Hex("#9a96ab");
+        label.Foreground = Faint;
         // The hint lets clicks through to the box beneath it.
         label.IsHitTestVisible = false;
         // The hint sits over the box's text, e.g. a margin of 14, 10 puts it at 24, 17.

@@ -17,7 +17,7 @@ namespace JALLAVAN.Revit
         /// becomes 0.01 ft.
         /// </summary>
         private const double MillimetresPerFoot = 304.8;
-        private const double DotFeet = 0.0026246719160104987; // 0.8 mm, the .pat convention for a dot
+        private const double DotFeet = 0.8 / MillimetresPerFoot; // 0.8 mm, the .pat convention for a dot
 
         /// <summary>Reads the pattern lines of a .pat file; header and comment lines are skipped.</summary>
         public static FillPattern Read(string path, string name, FillPatternTarget target)

@@ -214,7 +214,7 @@ public static class SelfTest
             finally
             {
                 // Disposal runs even on an early return after the first check.
-                client?.Dispose();
+                client.Dispose();
             }
         }
         catch (Exception e)
